@@ -121,3 +121,47 @@ static class WindowsProcessInfo {
 		}
 	}
 }
+
+static class DotaInput {
+	internal static int Main(string[] args) {
+		int port;
+		if (args.Length != 1 || !int.TryParse(args[0], out port) || port <= 0 || port > 65535) return 2;
+		try {
+			// The game's console listens on this machine; each input line is one console command.
+			using (var console = new TcpClient("127.0.0.1", port))
+			using (var stream = console.GetStream()) {
+				string line;
+				while ((line = Console.In.ReadLine()) != null) {
+					var command = Encoding.UTF8.GetBytes(line + "\n");
+					stream.Write(command, 0, command.Length);
+				}
+				return 0;
+			}
+		} catch (Exception) {
+			return 1;
+		}
+	}
+}
+
+static class DotaCover {
+	internal static int Main(string[] args) {
+		int width, height;
+		if (args.Length != 4 || !int.TryParse(args[2], out width) || !int.TryParse(args[3], out height) || width <= 0 || height <= 0) return 2;
+		try {
+			using (var source = System.Drawing.Image.FromFile(args[0]))
+			using (var cover = new System.Drawing.Bitmap(width, height))
+			using (var graphics = System.Drawing.Graphics.FromImage(cover)) {
+				// The source is scaled to fill the whole target and the overflow is cropped evenly
+				// from both sides, as object-fit: cover does.
+				var scale = Math.Max((double)width / source.Width, (double)height / source.Height);
+				var crop = new System.Drawing.RectangleF((float)((source.Width - width / scale) / 2), (float)((source.Height - height / scale) / 2), (float)(width / scale), (float)(height / scale));
+				graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+				graphics.DrawImage(source, new System.Drawing.RectangleF(0, 0, width, height), crop, System.Drawing.GraphicsUnit.Pixel);
+				cover.Save(args[1], ImageFormat.Png);
+				return 0;
+			}
+		} catch (Exception) {
+			return 1;
+		}
+	}
+}

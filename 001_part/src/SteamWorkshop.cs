@@ -51,15 +51,15 @@ static class SteamWorkshop {
     static extern IntPtr LoadLibraryEx(string file, IntPtr reserved, uint flags);
     [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
     static extern IntPtr GetProcAddress(IntPtr module, string name);
-    static IntPtr library;
-    static T Api<T>(string name) where T : class {
+    internal static IntPtr library;
+    internal static T Api<T>(string name) where T : class {
         // Every lookup is prefixed with "SteamAPI_", so callers pass only the suffix; a missing
         // export surfaces as "api_unavailable" rather than a null delegate.
         IntPtr p = GetProcAddress(library, "SteamAPI_" + name);
         if (p == IntPtr.Zero) throw new Exception("api_unavailable");
         return Marshal.GetDelegateForFunctionPointer(p, typeof(T)) as T;
     }
-    static void Emit(object value) {
+    internal static void Emit(object value) {
         // Each event is one prefixed JSON line, so the reading side can pick events out of any
         // other console output; the flush keeps events from sitting in the buffer while the loop
         // sleeps.
@@ -72,11 +72,11 @@ static class SteamWorkshop {
     /// </summary>
     static volatile bool cancelled;
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    delegate IntPtr Interface();
+    internal delegate IntPtr Interface();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int Init(IntPtr error);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    delegate uint AppId(IntPtr self);
+    internal delegate uint AppId(IntPtr self);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     delegate bool Online(IntPtr self);
@@ -120,13 +120,13 @@ static class SteamWorkshop {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int Pipe();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    delegate void VoidCall();
+    internal delegate void VoidCall();
 
     /// <summary>
     /// Called before every step that talks to the platform: a cancel request, a switch to another
     /// account than the expected one, or a lost logon all end the operation with a named error.
     /// </summary>
-    static void Session(IntPtr user, ulong expected) {
+    internal static void Session(IntPtr user, ulong expected) {
         if (cancelled) throw new Exception("cancelled");
         if (Api<Identity>("ISteamUser_GetSteamID").Invoke(user) != expected) throw new Exception("account_changed");
         if (!Api<Online>("ISteamUser_BLoggedOn").Invoke(user)) throw new Exception("steam_offline");
@@ -240,6 +240,34 @@ static class SteamWorkshop {
         Emit(found[0]);
     }
 
+    /// <summary>
+    /// Loads the library from its rooted path and starts it as app 570; SteamFriendsBridge starts
+    /// it the same way.
+    /// </summary>
+    internal static void Start(string path, ulong expected, ref IntPtr error) {
+        // The app id is set in the environment before InitFlat so the library starts up as app
+        // 570; the GetAppID check after init confirms it.
+        Environment.SetEnvironmentVariable("SteamAppId", "570");
+        Environment.SetEnvironmentVariable("SteamGameId", "570");
+        // Flags 0x1100 are passed to LoadLibraryEx together with a rooted path to
+        // steam_api64.dll, so the library is loaded from that exact location.
+        library = LoadLibraryEx(path, IntPtr.Zero, 0x1100);
+        if (library == IntPtr.Zero) throw new Exception("api_unavailable");
+        // 1024 bytes are set aside for InitFlat's error message. The finally block frees them
+        // whether or not init succeeded.
+        error = Marshal.AllocHGlobal(1024);
+        int result = Api<Init>("InitFlat").Invoke(error);
+        if (result != 0 && result != 2) throw new Exception("api_init_failed");
+        // Result 2 is the one init failure that is told apart: it is reported as a permission
+        // mismatch when WindowsProcessInfo finds that the elevation differs for the expected
+        // account.
+        if (result == 2) {
+            if (WindowsProcessInfo.SteamElevationDiffers(expected))
+                throw new Exception("steam_permission_mismatch");
+            throw new Exception("api_init_failed");
+        }
+    }
+
     public static int Main(string[] args) {
         bool initialized = false;
         IntPtr error = IntPtr.Zero;
@@ -271,27 +299,7 @@ static class SteamWorkshop {
                     queries[i] = parsed;
                 }
             }
-            // The app id is set in the environment before InitFlat so the library starts up as app
-            // 570; the GetAppID check after init confirms it.
-            Environment.SetEnvironmentVariable("SteamAppId", "570");
-            Environment.SetEnvironmentVariable("SteamGameId", "570");
-            // Flags 0x1100 are passed to LoadLibraryEx together with a rooted path to
-            // steam_api64.dll, so the library is loaded from that exact location.
-            library = LoadLibraryEx(args[0], IntPtr.Zero, 0x1100);
-            if (library == IntPtr.Zero) throw new Exception("api_unavailable");
-            // 1024 bytes are set aside for InitFlat's error message. The finally block frees them
-            // whether or not init succeeded.
-            error = Marshal.AllocHGlobal(1024);
-            int result = Api<Init>("InitFlat").Invoke(error);
-            if (result != 0 && result != 2) throw new Exception("api_init_failed");
-            // Result 2 is the one init failure that is told apart: it is reported as a permission
-            // mismatch when WindowsProcessInfo finds that the elevation differs for the expected
-            // account.
-            if (result == 2) {
-                if (WindowsProcessInfo.SteamElevationDiffers(expected))
-                    throw new Exception("steam_permission_mismatch");
-                throw new Exception("api_init_failed");
-            }
+            Start(args[0], expected, ref error);
             // Set only after a successful init, so Shutdown is never called for a library that did
             // not start.
             initialized = true;

@@ -119,7 +119,7 @@ internal static class InstallerTelemetry {
     // separator. A batch closes at 50 items or 60000 bytes. If the first item alone is too large,
     // the batch stays empty and sending stops.
     var batch=new List<object>();int bytes=12;foreach(var item in items){int itemSize=Encoding.UTF8.GetByteCount(Json.Serialize(item))+1;if(batch.Count==50||bytes+itemSize>60000)break;batch.Add(item);bytes+=itemSize;}if(batch.Count==0)return;
-    if(sw.ElapsedMilliseconds>=60000)return;var response=Post(endpoint+"installer/logs",new{events=batch},token);var accepted=new HashSet<string>();foreach(object id in (object[])response["accepted"])foreach(Dictionary<string,object> item in batch)if((string)item["id"]==id as string)accepted.Add((string)id);
+    if(sw.ElapsedMilliseconds>=60000)return;var response=Post(endpoint+"installer/logs",new{events=batch},token);var accepted=new HashSet<string>();foreach(object id in (object[])response["accepted"])foreach(Dictionary<string,object> item in batch)if((string)item["eventId"]==id as string)accepted.Add((string)id);
     // When the service accepts nothing, this moves to the next file so the same batch is not
     // resent until the time budget runs out.
     if(accepted.Count==0)break;
@@ -129,7 +129,7 @@ internal static class InstallerTelemetry {
       if(!owned)return;
       // Re-reads the file under the mutex because Record may have appended events since the batch
       // was read. Only accepted ids are removed, so newer events survive.
-      var state=Read(file);var remaining=new List<object>();foreach(Dictionary<string,object> o in (object[])state["items"])if(!accepted.Contains((string)o["id"]))remaining.Add(o);state["items"]=remaining;Atomic(file,Json.Serialize(state));
+      var state=Read(file);var remaining=new List<object>();foreach(Dictionary<string,object> o in (object[])state["items"])if(!accepted.Contains((string)o["eventId"]))remaining.Add(o);state["items"]=remaining;Atomic(file,Json.Serialize(state));
      }finally{if(owned)mu.ReleaseMutex();}}
    }
   }catch{break;}}

@@ -147,6 +147,14 @@ static class InstallerTrace
         }, IntPtr.Zero);
         return result;
     }
+    static int Main(string[] args)
+    {
+        Guid value; long started; int enginePid;
+        if (args.Length < 5 || args.Length > 6 || !Guid.TryParse(args[1],out value) || !long.TryParse(args[3],out started) || started < 0 || !int.TryParse(args[4],out enginePid) || enginePid <= 0 || (args.Length == 6 && !Guid.TryParse(args[5],out value))) return 2;
+        if (args.Length == 6) InstallerTelemetry.UpdateAttemptId = args[5];
+        Watch(args[0],args[1],args[2],started,enginePid);
+        return 0;
+    }
     internal static void Watch(string profile, string attempt, string version, long started, int enginePid)
     {
         Guid value; if (!Guid.TryParse(attempt,out value) || started < 0 || enginePid <= 0) return;
