@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
@@ -8,8 +7,8 @@ using Xunit;
 
 public class Installer {
 	static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-	static readonly string Bin = Path.GetDirectoryName(typeof(Installer).Assembly.Location);
-	static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "bin"));
+	static readonly string Bin = Jobs.Bin;
+	static readonly string Stubs = Jobs.Stubs;
 	const string Update = "11111111-2222-3333-4444-555555555555";
 
 	static string Logs(string profile) {
@@ -37,8 +36,7 @@ public class Installer {
 	public void InstallIsRecordedHandedOffAndSent() {
 		var log = Path.Combine(Bin, "telemetry.log");
 		File.Delete(log);
-		using (var server = Process.Start(new ProcessStartInfo("python3", string.Join(" ", Path.Combine(Stubs, "..", "telemetry.py"), "8443", Path.Combine(Stubs, "cert.pem"), Path.Combine(Stubs, "key.pem"), log)) { UseShellExecute = false, RedirectStandardOutput = true })) {
-			Assert.Equal("listening", server.StandardOutput.ReadLine());
+		using (var server = Jobs.Serve("telemetry.py", string.Join(" ", "8443", Path.Combine(Stubs, "cert.pem"), Path.Combine(Stubs, "key.pem"), log))) {
 			var attempt = Install("sent", "phase\topened\tC:\\Game", "phase\tstage-started\tC:\\Game", "begin\tcopy\tC:\\Game\\a.dll\tC:\\Game\\b.dll", "end\tcopy\tC:\\Game\\a.dll\tC:\\Game\\b.dll", "phase\tcompleted");
 			server.Kill();
 			var events = File.ReadAllLines(Path.Combine(Logs("sent"), attempt + ".jsonl")).Select(line => Detail(Json.DeserializeObject(line))).ToList();

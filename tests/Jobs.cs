@@ -3,19 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using Xunit;
 
 public class Jobs {
-	static readonly string Bin = Path.GetDirectoryName(typeof(Jobs).Assembly.Location);
-	static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "bin"));
+	internal static readonly string Bin = Path.GetDirectoryName(typeof(Jobs).Assembly.Location);
+	internal static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "bin"));
 
 	internal static Tuple<int, string> Run(string exe, string arguments, string input = "", Dictionary<string, string> env = null) {
 		var start = new ProcessStartInfo("mono", Path.Combine(Bin, exe) + " " + arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
 		if (env != null) foreach (var pair in env) start.EnvironmentVariables[pair.Key] = pair.Value;
 		using (var process = Process.Start(start)) {
-			// A null input keeps standard input open until the program ends: closing it cancels a workshop prepare.
+			// A null input keeps standard input open until the program ends: closing it cancels a workshop prepare, query or query-batch.
 			if (input != null) {
 				process.StandardInput.Write(input);
 				process.StandardInput.Close();
@@ -26,7 +24,7 @@ public class Jobs {
 		}
 	}
 
-	static Process Serve(string script, string arguments) {
+	internal static Process Serve(string script, string arguments) {
 		var server = Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, "..", script) + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
 		Assert.Equal("listening", server.StandardOutput.ReadLine());
 		return server;
