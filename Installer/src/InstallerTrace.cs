@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.MemoryMappedFiles;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -24,18 +25,18 @@ static class InstallerTrace
     internal const int Header = 32;
     static string Wide(byte[] bytes, int offset, int count)
     { string value = Encoding.Unicode.GetString(bytes, offset, count); int end = value.IndexOf('\0'); if (end >= 0) value = value.Substring(0, end); return value; }
-    internal static Entry Read(System.IO.MemoryMappedFiles.MemoryMappedViewAccessor view, int sequence)
+    internal static Entry Read(MemoryMappedViewAccessor view, int sequence)
     {
         // A slot is current only if its first int equals the sequence asked for; otherwise it
         // still holds an older entry or has not been written yet.
-        long offset = Header+((long)(sequence % Capacity))*Slot; if (view.ReadInt32(offset)!=sequence) return null;
+        long offset = Header+(long)(sequence % Capacity)*Slot; if (view.ReadInt32(offset)!=sequence) return null;
         // The sequence is checked again after copying so a slot rewritten by the engine mid-read
         // is dropped rather than returned torn. Example: sequence 300 maps to slot 300 % 256 = 44,
         // at offset 32 + 44 * 4384.
         byte[] slot = new byte[Slot]; view.ReadArray(offset, slot, 0, slot.Length); if (view.ReadInt32(offset)!=sequence||BitConverter.ToInt32(slot,0)!=sequence) return null;
         // Slot layout: the int and long fields sit at bytes 0 to 27, and the four UTF-16 strings
         // follow at 32, 160, 288 and 2336, so every field stays inside the 4384-byte slot.
-        return new Entry{Sequence=sequence,Pid=BitConverter.ToInt32(slot,4),Tick=BitConverter.ToInt64(slot,8),NsisError=BitConverter.ToInt32(slot,16),Result=BitConverter.ToInt32(slot,20),WinError=BitConverter.ToInt32(slot,24),Kind=Wide(slot,Header,128),Operation=Wide(slot,160,128),Source=Wide(slot,288,2048),Target=Wide(slot,2336,2048)};
+        return new Entry{Sequence=sequence,Pid=BitConverter.ToInt32(slot,4),Tick=BitConverter.ToInt64(slot,8),NsisError=BitConverter.ToInt32(slot,16),Result=BitConverter.ToInt32(slot,20),WinError=BitConverter.ToInt32(slot,24),Kind=Wide(slot,32,128),Operation=Wide(slot,160,128),Source=Wide(slot,288,2048),Target=Wide(slot,2336,2048)};
     }
     internal static string FileName(string value, string install)
     {
@@ -129,17 +130,17 @@ static class InstallerTrace
             StringBuilder className = new StringBuilder(64); GetClassName(window,className,className.Capacity);
             // "#32770" is the standard dialog class, so only the engine's dialogs are inspected.
             if (className.ToString() != "#32770") return true;
-            IntPtr progress = GetProp(window,"CALTETIX_PROGRESS"); UIntPtr maximum,current,position;
+            IntPtr progress = GetProp(window,"CALTETIX_PROGRESS"); UIntPtr low,high,position;
             // Each query uses a 100 ms timeout so a hung engine window cannot block this thread.
             // All three values must succeed before any progress is computed.
-            if (progress != IntPtr.Zero && SendMessageTimeout(progress,0x0407,new IntPtr(1),IntPtr.Zero,2,100,out maximum) != IntPtr.Zero && SendMessageTimeout(progress,0x0407,IntPtr.Zero,IntPtr.Zero,2,100,out current) != IntPtr.Zero && SendMessageTimeout(progress,0x0408,IntPtr.Zero,IntPtr.Zero,2,100,out position) != IntPtr.Zero)
+            if (progress != IntPtr.Zero && SendMessageTimeout(progress,0x0407,new IntPtr(1),IntPtr.Zero,2,100,out low) != IntPtr.Zero && SendMessageTimeout(progress,0x0407,IntPtr.Zero,IntPtr.Zero,2,100,out high) != IntPtr.Zero && SendMessageTimeout(progress,0x0408,IntPtr.Zero,IntPtr.Zero,2,100,out position) != IntPtr.Zero)
             {
                 // Values are read back as signed 32-bit ints. Example: range 0..1000 at position
                 // 250 gives 25 percent.
-                long value = (int)maximum.ToUInt64(); long end = (int)current.ToUInt64(); long location = (int)position.ToUInt64();
+                long minimum = (int)low.ToUInt64(); long maximum = (int)high.ToUInt64(); long location = (int)position.ToUInt64();
                 // An empty or inverted range, or a position outside it, is ignored so no division
                 // by zero can occur.
-                if (end > value && location >= value && location <= end) result["progressPercent"] = (int)(((location-value)*100)/(end-value));
+                if (maximum > minimum && location >= minimum && location <= maximum) result["progressPercent"] = (int)(((location-minimum)*100)/(maximum-minimum));
             }
             if (!IsWindowEnabled(window)) result["engineWindowDisabled"] = true;
             if (GetProp(window,"CALTETIX_STAGE")==IntPtr.Zero) result["dialogPresent"] = true;
@@ -160,10 +161,10 @@ static class InstallerTrace
         Guid value; if (!Guid.TryParse(attempt,out value) || started < 0 || enginePid <= 0) return;
         // The view covers the 32-byte header plus 256 slots; the header's first int holds the next
         // sequence number the engine will write.
-        using (Process engine=Process.GetProcessById(enginePid)) using (var shared=System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting("Local\\CALTETIXInstallerTrace-"+attempt,System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read)) using (var view=shared.CreateViewAccessor(0,Header-Header+Header+((long)Capacity)*Slot,System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
+        using (Process engine=Process.GetProcessById(enginePid)) using (var shared=MemoryMappedFile.OpenExisting("Local\\CALTETIXInstallerTrace-"+attempt,MemoryMappedFileRights.Read)) using (var view=shared.CreateViewAccessor(0,Header+(long)Capacity*Slot,MemoryMappedFileAccess.Read))
         {
-            IntPtr engineWindow=IntPtr.Zero; try { engineWindow=engine.Handle; } catch { }
-            int sequence=0; long heartbeat=(long)GetTickCount64(),flush=heartbeat,lastProgress=heartbeat,exitSeen=0,lastOverrun=0; string install=""; bool completed=false,terminal=false,staged=false; Entry active=null; int previousProgress=-1;
+            IntPtr engineHandle=IntPtr.Zero; try { engineHandle=engine.Handle; } catch { }
+            int sequence=0; long heartbeat=(long)GetTickCount64(),flush=heartbeat,lastProgress=heartbeat,exitSeen=0,unreadableSince=0; string install=""; bool completed=false,terminal=false,staged=false; Entry active=null; int previousProgress=-1;
             HashSet<int> processes=new HashSet<int>{enginePid}; Dictionary<int,List<Entry>> activeNativeOperations=new Dictionary<int,List<Entry>>();
             // Random jitter of up to 5 s spreads out flushes from many installs.
             int interval=30000+new Random().Next(5000);
@@ -180,7 +181,7 @@ static class InstallerTrace
                     // Open begins can no longer be matched to their ends after a gap, so they are
                     // discarded.
                     activeNativeOperations.Clear();
-                    lastOverrun=0;
+                    unreadableSince=0;
                     SafeRecord(profile,attempt,version,"heartbeat",Math.Max(0,now-started),new Dictionary<string,object>{{"code","INSTALL_TRACE_OVERRUN"},{"lostEvents",lost}});
                 }
                 while(sequence<next)
@@ -188,20 +189,20 @@ static class InstallerTrace
                     Entry entry=Read(view,sequence+1);
                     if(entry==null)
                     {
-                        if(lastOverrun==0)lastOverrun=now;
+                        if(unreadableSince==0)unreadableSince=now;
                         // A slot that stays unreadable for 1 s is skipped as one lost event.
                         // Before that, the loop waits for the writer to finish it.
-                        if(now-lastOverrun>=1000)
+                        if(now-unreadableSince>=1000)
                         {
                             sequence++;
-                            lastOverrun=0;
+                            unreadableSince=0;
                             activeNativeOperations.Clear();
                             SafeRecord(profile,attempt,version,"heartbeat",Math.Max(0,now-started),new Dictionary<string,object>{{"code","INSTALL_TRACE_INCOMPLETE"},{"lostEvents",1}});
                             continue;
                         }
                         break;
                     }
-                    lastOverrun=0;
+                    unreadableSince=0;
                     sequence++; active=entry; heartbeat=now; lastProgress=now; if(processes.Count<64)processes.Add(entry.Pid);
                     if(entry.Operation == "opened" || entry.Operation == "stage-started") install = entry.Source;
                     if(entry.Kind=="begin" && (activeNativeOperations.ContainsKey(entry.Pid)||activeNativeOperations.Count<64))
@@ -213,7 +214,7 @@ static class InstallerTrace
                             activeNativeOperations[entry.Pid]=operations;
                         }
                         // Each process keeps at most 32 open begins; the oldest is dropped first.
-                        if(operations.Count==Header)operations.RemoveAt(0);
+                        if(operations.Count==32)operations.RemoveAt(0);
                         operations.Add(entry);
                     }
                     else if(entry.Kind=="end")
@@ -281,7 +282,7 @@ static class InstallerTrace
             {
                 Dictionary<string,object> values=new Dictionary<string,object>{{"code","INSTALL_ENGINE_EXITED"},{"operation",active==null?"unknown":active.Operation},{"file",active==null?"":FileName(active.Source,install)}};
                 // The exit code is read only when the process handle could be opened at start.
-                try{if(engineWindow!=IntPtr.Zero)values["engineExitCode"]=engine.ExitCode;}catch{}
+                try{if(engineHandle!=IntPtr.Zero)values["engineExitCode"]=engine.ExitCode;}catch{}
                 // An exit without a terminal phase counts as "failed" once staging had begun, and
                 // as "cancelled" before that.
                 SafeRecord(profile,attempt,version,staged?"failed":"cancelled",Math.Max(0L,(long)GetTickCount64()-started),values);
