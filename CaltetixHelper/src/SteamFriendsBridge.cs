@@ -53,8 +53,8 @@ static class SteamFriendsBridge {
                     friend.ToString(), Utf8(name(friends, friend)), state(friends, friend)));
             }
             return 0;
-        } catch (Exception error_value) {
-            SteamWorkshop.Emit(new Tuple<string, string>("error", error_value.Message));
+        } catch (Exception failure) {
+            SteamWorkshop.Emit(new Tuple<string, string>("error", failure.Message));
             return 1;
         } finally {
             if (initialized) SteamWorkshop.Api<SteamWorkshop.VoidCall>("Shutdown").Invoke();

@@ -187,12 +187,12 @@ static class SteamWorkshop {
                             bool failed;
                             if (!get(pipe, call, result, required, 3401, out failed) || failed)
                                 throw new Exception("query_failed");
-                            var query_result = (QueryCompleted)Marshal.PtrToStructure(result, typeof(QueryCompleted));
+                            var queryResult = (QueryCompleted)Marshal.PtrToStructure(result, typeof(QueryCompleted));
                             // Count is checked against the request length so the loop never asks
                             // for more results than items that were sent.
-                            if (query_result.Handle != query || query_result.Result != 1
-                                || query_result.Count > items.Length || query_result.Cached != 0) throw new Exception("query_failed");
-                            for (uint index = 0; index < query_result.Count; ++index) {
+                            if (queryResult.Handle != query || queryResult.Result != 1
+                                || queryResult.Count > items.Length || queryResult.Cached != 0) throw new Exception("query_failed");
+                            for (uint index = 0; index < queryResult.Count; ++index) {
                                 if (!details(ugc, query, index, result)) continue;
                                 var detail = (ItemDetails)Marshal.PtrToStructure(result, typeof(ItemDetails));
                                 if (detail.Result != 1) continue;
@@ -275,7 +275,7 @@ static class SteamWorkshop {
             ulong expected; ulong item = 0;
             // All six arguments are checked before the library is loaded. The item id is parsed
             // for every mode except query-batch, timeout must lie in 1000..1800000 ms, and poll in
-            // 20..MaxQueryItems ms.
+            // 20..1000 ms.
             if (args.Length != 6 || !Path.IsPathRooted(args[0])
                 || Path.GetFileName(args[0]) != "steam_api64.dll"
                 || !ulong.TryParse(args[1], out expected)
@@ -283,7 +283,7 @@ static class SteamWorkshop {
                 || (args[3] != "status" && args[3] != "prepare" && args[3] != "query"
                     && args[3] != "query-batch")
                 || (!int.TryParse(args[4], out int timeout) || timeout < 1000 || timeout > 1800000
-                    || !int.TryParse(args[5], out int poll) || poll < 20 || poll > MaxQueryItems))
+                    || !int.TryParse(args[5], out int poll) || poll < 20 || poll > 1000))
                 throw new Exception("invalid_request");
             ulong[] queries = null;
             if (args[3] == "query-batch") {
@@ -339,19 +339,19 @@ static class SteamWorkshop {
             var run = Api<Dispatch>("ManualDispatch_RunFrame");
             var free = Api<Dispatch>("ManualDispatch_FreeLastCallback");
             var next = Api<Next>("ManualDispatch_GetNextCallback");
-            var get_result = Api<Result>("ManualDispatch_GetAPICallResult");
+            var getResult = Api<Result>("ManualDispatch_GetAPICallResult");
             int pipe = Api<Pipe>("GetHSteamPipe").Invoke();
             Api<VoidCall>("ManualDispatch_Init").Invoke();
             var timer = Stopwatch.StartNew();
             Session(user, expected);
-            ulong subscribe_call = subscribe(ugc, item);
-            if (subscribe_call == 0) throw new Exception("subscribe_failed");
+            ulong subscribeCall = subscribe(ugc, item);
+            if (subscribeCall == 0) throw new Exception("subscribe_failed");
             Emit(new Tuple<string>("subscribing"));
             bool subscribed = false, downloading = false, downloaded = false;
-            uint last_state = uint.MaxValue;
-            ulong last_downloaded = ulong.MaxValue, last_total = ulong.MaxValue;
+            uint lastState = uint.MaxValue;
+            ulong lastDownloaded = ulong.MaxValue, lastTotal = ulong.MaxValue;
             // Starting at -1000 means the first progress check passes the 250 ms throttle at once.
-            long last_progress = -1000;
+            long lastProgress = -1000;
             while (timer.ElapsedMilliseconds < timeout) {
                 Session(user, expected);
                 run(pipe);
@@ -360,14 +360,14 @@ static class SteamWorkshop {
                     try {
                         if (message.Id == 703 && message.Size == Marshal.SizeOf(typeof(Completed))) {
                             var completed = (Completed)Marshal.PtrToStructure(message.Data, typeof(Completed));
-                            if (completed.Handle == subscribe_call) {
+                            if (completed.Handle == subscribeCall) {
                                 int required = Marshal.SizeOf(typeof(Subscribed));
                                 if (completed.Id != 1313 || (long)completed.Size != required)
                                     throw new Exception("api_protocol_error");
                                 IntPtr buffer = Marshal.AllocHGlobal(required);
                                 try {
                                     bool failed;
-                                    if (!get_result(pipe, subscribe_call, buffer, required, 1313, out failed) || failed)
+                                    if (!getResult(pipe, subscribeCall, buffer, required, 1313, out failed) || failed)
                                         throw new Exception("subscribe_failed");
                                     var subscription = (Subscribed)Marshal.PtrToStructure(buffer, typeof(Subscribed));
                                     if (subscription.Result != 1 || subscription.Item != item)
@@ -399,22 +399,22 @@ static class SteamWorkshop {
                     downloading = true;
                     Emit(new Tuple<string>("downloading"));
                 }
-                if (downloading && !downloaded && timer.ElapsedMilliseconds - last_progress >= 250) {
-                    last_progress = timer.ElapsedMilliseconds;
+                if (downloading && !downloaded && timer.ElapsedMilliseconds - lastProgress >= 250) {
+                    lastProgress = timer.ElapsedMilliseconds;
                     // Progress is reported only when the total is known, the amount does not
                     // exceed it, and one of the two values changed since the last event.
                     if (info(ugc, item, out ulong amount, out ulong total) && total > 0 && amount <= total
-                        && (amount != last_downloaded || total != last_total)) {
+                        && (amount != lastDownloaded || total != lastTotal)) {
                         Emit(new Tuple<string, string, string>("downloading",
                             amount.ToString(), total.ToString()));
-                        last_downloaded = amount;
-                        last_total = total;
+                        lastDownloaded = amount;
+                        lastTotal = total;
                     }
                 }
                 uint current = get.Invoke(ugc, item);
-                if (current != last_state) {
+                if (current != lastState) {
                     Emit(new Tuple<string, uint>("state", current));
-                    last_state = current;
+                    lastState = current;
                 }
                 // Installed needs the download completion plus state bits 1 and 4 set and bits 8,
                 // 16 and 32 clear; state 5 after completion passes, but 13 does not.
@@ -431,10 +431,10 @@ static class SteamWorkshop {
                 Thread.Sleep(poll);
             }
             throw new Exception("timeout");
-        } catch (Exception error_value) {
+        } catch (Exception failure) {
             // Every failure, including validation and timeouts, is sent as a single error event
             // with exit code 1, so the caller reads errors the same way as progress.
-            Emit(new Tuple<string, string>("error", error_value.Message));
+            Emit(new Tuple<string, string>("error", failure.Message));
             return 1;
         } finally {
             // Shutdown runs on every exit path after a successful init, including early returns
