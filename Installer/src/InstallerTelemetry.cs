@@ -24,13 +24,13 @@ internal static class InstallerTelemetry {
  /// <summary>
  /// An existing profile id that is too long or not a GUID throws rather than being replaced.
  /// </summary>
- static string Pid(string r){string p=Path.Combine(r,"profile-id");Guid g;if(File.Exists(p)){if(new FileInfo(p).Length>80||!Guid.TryParse(File.ReadAllText(p).Trim(),out g))throw new IOException("Invalid installer profile ID");}else{g=Guid.NewGuid();Atomic(p,g.ToString("D"));}return g.ToString("D");}
+ static string ProfileId(string r){string p=Path.Combine(r,"profile-id");Guid g;if(File.Exists(p)){if(new FileInfo(p).Length>80||!Guid.TryParse(File.ReadAllText(p).Trim(),out g))throw new IOException("Invalid installer profile ID");}else{g=Guid.NewGuid();Atomic(p,g.ToString("D"));}return g.ToString("D");}
  internal static void Record(string profile,string attempt,string version,string phase,long elapsed,int progress=-1,Dictionary<string,object> diagnostics=null){
-  string fp=null;
+  string failureSource=null;
   // Composite phases are mapped before validation because the allowed list below holds only plain
   // phase names.
-  if(phase=="failed-page-abort"){fp="page-abort";phase="failed";}
-  else if(phase=="failed-install-callback"){fp="install-failed-callback";phase="failed";}
+  if(phase=="failed-page-abort"){failureSource="page-abort";phase="failed";}
+  else if(phase=="failed-install-callback"){failureSource="install-failed-callback";phase="failed";}
   Guid g;
   // Invalid input is dropped silently. The version must be exactly three numeric parts with no
   // leading zeros, so "1.02.3" is rejected.
@@ -48,7 +48,7 @@ internal static class InstallerTelemetry {
    var items=new List<object>();
    if(state.ContainsKey("items"))items.AddRange((object[])state["items"]);
    var detail=new Dictionary<string,object>{{"schema",1},{"installAttemptId",g.ToString("D")},{"targetVersion",version},{"sequence",seq+1},{"elapsedMs",elapsed},{"phase",phase}};
-   detail["installerProfileId"]=Pid(root);
+   detail["installerProfileId"]=ProfileId(root);
    Guid ua;
    if(state.ContainsKey("updateAttemptId")&&Guid.TryParse(Convert.ToString(state["updateAttemptId"]),out ua)&&ua!=Guid.Empty)detail["updateAttemptId"]=ua.ToString("D");
    // Only the first stage-started time is kept. Stage elapsed time is measured from it.
@@ -60,18 +60,18 @@ internal static class InstallerTelemetry {
     else if(phase=="heartbeat"||phase.StartsWith("stage-"))detail["stage"]="install";
    }
    if(detail.ContainsKey("stage")&&progress>=0&&progress<=100)detail["progressPercent"]=progress;
-   if(phase=="failed"){detail["code"]="INSTALL_ENGINE_FAILED";if(fp!=null)detail["failureSource"]=fp;}
+   if(phase=="failed"){detail["code"]="INSTALL_ENGINE_FAILED";if(failureSource!=null)detail["failureSource"]=failureSource;}
    if(diagnostics!=null)foreach(var item in diagnostics)detail[item.Key]=item.Value;
    var e=new{eventId=Guid.NewGuid().ToString("D"),observedAtUtc=DateTime.UtcNow.ToString("o"),severity=phase=="failed"||(diagnostics!=null&&diagnostics.ContainsKey("errorReason"))?"error":"info",eventName="installer.flow",detail=detail};
    // Keeps at most 200 events per attempt by dropping the oldest first.
    items.Add(e);while(items.Count>200)items.RemoveAt(0);
    state["sequence"]=seq+1;state["items"]=items;
    Atomic(file,Json.Serialize(state));
-   string jl=Path.ChangeExtension(file,"jsonl");
+   string jsonLog=Path.ChangeExtension(file,"jsonl");
    // Once the log reaches 512 KiB it is rotated, and only one previous log is kept. Log write
    // failures do not stop recording.
-   try{if(File.Exists(jl)&&new FileInfo(jl).Length>=524288){string prev=Path.ChangeExtension(file,"previous.jsonl");if(File.Exists(prev))File.Delete(prev);File.Move(jl,prev);}
-    File.AppendAllText(jl,Json.Serialize(e)+"\n",new UTF8Encoding(false));}
+   try{if(File.Exists(jsonLog)&&new FileInfo(jsonLog).Length>=524288){string prev=Path.ChangeExtension(file,"previous.jsonl");if(File.Exists(prev))File.Delete(prev);File.Move(jsonLog,prev);}
+    File.AppendAllText(jsonLog,Json.Serialize(e)+"\n",new UTF8Encoding(false));}
    catch(IOException){}catch(UnauthorizedAccessException){}
    // The handoff file goes in the parent of the log folder, so the cleanup below never deletes it.
    if(phase=="completed"){detail["phase"]="completed";Atomic(Path.Combine(Path.GetDirectoryName(root),"installer-handoff.json"),Json.Serialize(detail));}
@@ -80,7 +80,7 @@ internal static class InstallerTelemetry {
    // 7 days. For example, with 40 files, indices 0 to 7 go first.
    long total=0;for(int i=files.Length-1;i>=0;i--){total+=files[i].Length;if(i<files.Length-32||total>1048576||files[i].LastWriteTimeUtc<DateTime.UtcNow.AddDays(-7))files[i].Delete();}
    var logs=new DirectoryInfo(root).GetFiles("*.jsonl");Array.Sort(logs,delegate(FileInfo a,FileInfo b){return a.LastWriteTimeUtc.CompareTo(b.LastWriteTimeUtc);});
-   long jt=0;for(int i=logs.Length-1;i>=0;i--){jt+=logs[i].Length;if(i<logs.Length-32||jt>8388608||logs[i].LastWriteTimeUtc<DateTime.UtcNow.AddDays(-7))logs[i].Delete();}
+   long logBytes=0;for(int i=logs.Length-1;i>=0;i--){logBytes+=logs[i].Length;if(i<logs.Length-32||logBytes>8388608||logs[i].LastWriteTimeUtc<DateTime.UtcNow.AddDays(-7))logs[i].Delete();}
   }finally{if(owned)mu.ReleaseMutex();}}
  }
  static Dictionary<string,object> Post(string url,object body,string token){
